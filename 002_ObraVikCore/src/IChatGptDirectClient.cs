@@ -54,3 +54,13 @@ public sealed record ChatGptDirectImportProgress(
     int CompletedCount = 0,
     int TotalCount = 0,
     string? ConversationTitle = null);
+
+public sealed record ChatGptDirectConversationReference(string Id, string Title);
+
+public enum ChatGptDirectImportProgressStage
+{
+    Preparing,
+    LoadingReferences,
+    BackingUpConversation,
+    SavingCatalog,
+}
