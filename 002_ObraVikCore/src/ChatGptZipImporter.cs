@@ -201,7 +201,7 @@ public sealed class ChatGptZipImporter
         }
     }
 
-    private static string? GetString(JsonElement element, string propertyName)
+    internal static string? GetString(JsonElement element, string propertyName)
     {
         return element.ValueKind == JsonValueKind.Object &&
             element.TryGetProperty(propertyName, out var value) &&

@@ -386,7 +386,7 @@ public sealed class FileSystemLibraryStore
         return string.Join(Environment.NewLine, blocks.Select(block => block.Text));
     }
 
-    private static string NormalizeVisibleConversationText(string role, string text)
+    internal static string NormalizeVisibleConversationText(string role, string text)
     {
         if (role != "User")
         {
@@ -405,7 +405,7 @@ public sealed class FileSystemLibraryStore
     /// A block that starts with any of these tags is excluded from search entirely, even if
     /// readable text follows the tag.
     /// </summary>
-    private static bool IsVisibleConversationText(string text)
+    internal static bool IsVisibleConversationText(string text)
     {
         var trimmed = text.TrimStart();
         return !trimmed.StartsWith("<environment_context>", StringComparison.OrdinalIgnoreCase) &&
