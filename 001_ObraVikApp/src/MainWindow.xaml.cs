@@ -65,7 +65,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (!TryGetBackupOptions(ConversationSource.ChatGpt, out var options))
+        if (!TryGetBackupOptions(ConversationSource.ChatGPT, out var options))
         {
             return;
         }
@@ -112,7 +112,7 @@ public partial class MainWindow : Window
                 // when the import produced no set, and the first row is selected instead.
                 _backupPageIndex = 0;
                 RefreshBackupSets(summary.BackupSet?.BackupId);
-                SetImportStatus(ConversationSource.ChatGpt, summary);
+                SetImportStatus(ConversationSource.ChatGPT, summary);
             }, disableWindow: false);
         }
         finally
@@ -141,7 +141,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (!TryGetBackupOptions(ConversationSource.ChatGpt, out var options))
+        if (!TryGetBackupOptions(ConversationSource.ChatGPT, out var options))
         {
             return;
         }
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
             var summary = await importer.ImportAsync(dialog.FileName);
             _backupPageIndex = 0;
             RefreshBackupSets(summary.BackupSet?.BackupId);
-            SetImportStatus(ConversationSource.ChatGpt, summary);
+            SetImportStatus(ConversationSource.ChatGPT, summary);
         });
     }
 
@@ -478,7 +478,7 @@ public partial class MainWindow : Window
 
         _backupSourceFilter = sender switch
         {
-            _ when ReferenceEquals(sender, BackupSourceChatGptTab) => ConversationSource.ChatGpt,
+            _ when ReferenceEquals(sender, BackupSourceChatGptTab) => ConversationSource.ChatGPT,
             _ when ReferenceEquals(sender, BackupSourceCodexTab) => ConversationSource.Codex,
             _ => null
         };
@@ -894,17 +894,17 @@ public partial class MainWindow : Window
             progress.CompletedCount,
             DirectBackupProgressBar.Maximum);
         // Cancelling is blocked while the catalog is being saved.
-        DirectBackupCancelButton.IsEnabled = progress.Stage != ChatGptDirectImportProgressStage.FinalizingCatalog;
+        DirectBackupCancelButton.IsEnabled = progress.Stage != ChatGptDirectImportProgressStage.SavingCatalog;
         StatusText.Text = progress.Stage switch
         {
             ChatGptDirectImportProgressStage.Preparing => Localizer.Translate("status.chatgpt_direct.preparing"),
-            ChatGptDirectImportProgressStage.LoadingProjects => Localizer.Translate("status.chatgpt_direct.loading_references"),
-            ChatGptDirectImportProgressStage.BackingUpConversations => Localizer.FormatString(
+            ChatGptDirectImportProgressStage.LoadingReferences => Localizer.Translate("status.chatgpt_direct.loading_references"),
+            ChatGptDirectImportProgressStage.BackingUpConversation => Localizer.FormatString(
                 "status.chatgpt_direct.backing_up_conversation",
                 progress.CompletedCount,
                 progress.TotalCount,
                 progress.ConversationTitle ?? Localizer.Translate("status.chatgpt_direct.untitled")),
-            ChatGptDirectImportProgressStage.FinalizingCatalog => Localizer.Translate("status.chatgpt_direct.saving_catalog"),
+            ChatGptDirectImportProgressStage.SavingCatalog => Localizer.Translate("status.chatgpt_direct.saving_catalog"),
             _ => Localizer.Translate("status.importing_chatgpt_direct")
         };
     }
@@ -1006,7 +1006,7 @@ public partial class MainWindow : Window
     private void SetImportStatus(ConversationSource source, ImportSummary summary)
     {
         var text = Localizer.FormatString(
-            source == ConversationSource.ChatGpt ? "status.chatgpt_result" : "status.codex_result",
+            source == ConversationSource.ChatGPT ? "status.chatgpt_result" : "status.codex_result",
             summary.ImportedCount,
             summary.SkippedCount);
         // The attachment count is added only when attachments were backed up.
@@ -1070,16 +1070,15 @@ public partial class MainWindow : Window
 
     private int CountVisibleConversationMessages(ConversationRecord record)
     {
-        var blocks = ReadVisibleConversationBlocks(record);
+        var blocks = ReadVisibleConversationBlocks(_paths.GetFullPath(record.TextRelativePath));
         // Falls back to the stored MessageCount when nothing visible was parsed. That happens when
         // the text file is absent or every block was filtered out. This reads each conversation's
         // file from disk on every list refresh.
         return blocks.Count > 0 ? blocks.Count : record.MessageCount;
     }
 
-    private List<ConversationBlock> ReadVisibleConversationBlocks(ConversationRecord record)
+    internal static List<ConversationBlock> ReadVisibleConversationBlocks(string conversationPath)
     {
-        var conversationPath = _paths.GetFullPath(record.TextRelativePath);
         if (!File.Exists(conversationPath))
         {
             return [];
@@ -1260,7 +1259,7 @@ public partial class MainWindow : Window
         // refreshes.
         _backupSourceFilter = source;
         BackupSourceAllTab.IsChecked = source is null;
-        BackupSourceChatGptTab.IsChecked = source == ConversationSource.ChatGpt;
+        BackupSourceChatGptTab.IsChecked = source == ConversationSource.ChatGPT;
         BackupSourceCodexTab.IsChecked = source == ConversationSource.Codex;
     }
 
@@ -1290,7 +1289,7 @@ public partial class MainWindow : Window
             : null;
     }
 
-    private sealed record ConversationBlock(
+    internal sealed record ConversationBlock(
         string Role,
         string Text);
 

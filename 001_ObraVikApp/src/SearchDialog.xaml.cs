@@ -12,7 +12,7 @@ public partial class SearchDialog : Window
     private readonly FileSystemLibraryStore _store;
     private readonly AppSettings _settings;
     private readonly string _settingsPath;
-    private readonly string _selectedBackupId;
+    private readonly string? _selectedBackupId;
 
     public SearchResult? SelectedResult { get; private set; }
     public string Query => QueryComboBox.Text?.Trim() ?? "";
@@ -22,7 +22,7 @@ public partial class SearchDialog : Window
     public int SelectedHitNumber => (SnippetList.SelectedItem as SearchHitSnippet)?.HitNumber ?? 1;
     public event EventHandler<SearchResult>? ResultOpened;
 
-    public SearchDialog(FileSystemLibraryStore store, AppSettings settings, string settingsPath, string selectedBackupId)
+    public SearchDialog(FileSystemLibraryStore store, AppSettings settings, string settingsPath, string? selectedBackupId)
     {
         _store = store;
         _settings = settings;
@@ -81,12 +81,12 @@ public partial class SearchDialog : Window
         var query = Query;
         var source = SourceComboBox.SelectedIndex switch
         {
-            1 => (ConversationSource?)ConversationSource.ChatGpt,
+            1 => (ConversationSource?)ConversationSource.ChatGPT,
             2 => ConversationSource.Gemini,
             _ => null
         };
 
-        StatusText.Text = L.T("dialog.search.searching");
+        StatusText.Text = Localizer.Translate("dialog.search.searching");
 
         // The keyword is saved only after the search completes; if the search throws, the history
         // and the result list stay as they were.
@@ -96,7 +96,7 @@ public partial class SearchDialog : Window
         // Selecting the first result triggers SelectionChanged, which loads that result's snippets
         // into the preview.
         ResultsGrid.SelectedIndex = results.Count > 0 ? 0 : -1;
-        StatusText.Text = L.F("status.result_count", results.Count);
+        StatusText.Text = Localizer.FormatString("status.result_count", results.Count);
     }
 
     private void AcceptSelectedResult()
@@ -189,27 +189,27 @@ public partial class SearchDialog : Window
         // A single hit has nowhere to step to, so both buttons are disabled.
         PreviousHitButton.IsEnabled = count > 1;
         NextHitButton.IsEnabled = count > 1;
-        HitPositionText.Text = count == 0 ? L.T("dialog.search.no_preview") : L.F("dialog.search.hit_position", SnippetList.SelectedIndex + 1, count);
+        HitPositionText.Text = count == 0 ? Localizer.Translate("dialog.search.no_preview") : Localizer.FormatString("dialog.search.hit_position", SnippetList.SelectedIndex + 1, count);
     }
 
     private void ApplyLocalizedText()
     {
-        Title = L.T("dialog.search.title");
-        SourceAllItem.Content = L.T("common.all");
-        SearchButton.Content = L.T("toolbar.search");
-        OpenButton.Content = L.T("common.open");
-        CloseButton.Content = L.T("common.close");
-        StatusText.Text = L.T("dialog.search.enter_keyword");
-        SourceColumn.Header = L.T("common.source");
-        TitleColumn.Header = L.T("main.title");
-        DateTimeColumn.Header = L.T("common.date_time");
-        HitCountColumn.Header = L.T("dialog.search.hit_count");
-        ResultOpenHintText.Text = L.T("dialog.search.open_hint");
-        OpenSelectedResultButton.Content = L.T("dialog.search.open_conversation");
-        OpenSelectedResultMenuItem.Header = L.T("dialog.search.open_conversation");
-        PreviewTitleText.Text = L.T("dialog.search.preview");
-        PreviousHitButton.Content = L.T("conversation.previous_hit");
-        NextHitButton.Content = L.T("conversation.next_hit");
+        Title = Localizer.Translate("dialog.search.title");
+        SourceAllItem.Content = Localizer.Translate("common.all");
+        SearchButton.Content = Localizer.Translate("toolbar.search");
+        OpenButton.Content = Localizer.Translate("common.open");
+        CloseButton.Content = Localizer.Translate("common.close");
+        StatusText.Text = Localizer.Translate("dialog.search.enter_keyword");
+        SourceColumn.Header = Localizer.Translate("common.source");
+        TitleColumn.Header = Localizer.Translate("main.title");
+        DateTimeColumn.Header = Localizer.Translate("common.date_time");
+        HitCountColumn.Header = Localizer.Translate("dialog.search.hit_count");
+        ResultOpenHintText.Text = Localizer.Translate("dialog.search.open_hint");
+        OpenSelectedResultButton.Content = Localizer.Translate("dialog.search.open_conversation");
+        OpenSelectedResultMenuItem.Header = Localizer.Translate("dialog.search.open_conversation");
+        PreviewTitleText.Text = Localizer.Translate("dialog.search.preview");
+        PreviousHitButton.Content = Localizer.Translate("conversation.previous_hit");
+        NextHitButton.Content = Localizer.Translate("conversation.next_hit");
         UpdateSnippetStatus();
     }
 }

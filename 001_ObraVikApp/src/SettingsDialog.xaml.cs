@@ -86,11 +86,11 @@ namespace ObraVik.App
                 return;
             }
 
-            BrowseFolder(LibraryRootTextBox, L.T("dialog.settings.library_root"));
+            BrowseFolder(LibraryRootTextBox, Localizer.Translate("dialog.settings.library_root"));
         }
 
         private void BrowseCodexFolderButton_Click(object sender, RoutedEventArgs e)
-            => BrowseFolder(CodexFolderTextBox, L.T("dialog.settings.codex_folder"));
+            => BrowseFolder(CodexFolderTextBox, Localizer.Translate("dialog.settings.codex_folder"));
 
         private void OpenSettingsDirectoryButton_Click(object sender, RoutedEventArgs e)
         {
@@ -164,8 +164,8 @@ namespace ObraVik.App
         {
             MessageBox.Show(
                 this,
-                L.T("dialog.free_edition.restricted"),
-                L.T("app.title"),
+                Localizer.Translate("dialog.free_edition.restricted"),
+                Localizer.Translate("app.title"),
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);
         }
@@ -179,8 +179,8 @@ namespace ObraVik.App
             LibraryRootTextBox.Text = _settings.GetEffectiveLibraryRoot();
             return MessageBox.Show(
                 this,
-                L.F("dialog.settings.library_root_external_warning", libraryRoot),
-                L.T("app.title"),
+                Localizer.FormatString("dialog.settings.library_root_external_warning", libraryRoot),
+                Localizer.Translate("app.title"),
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Warning) == MessageBoxResult.Yes;
         }
@@ -214,8 +214,8 @@ namespace ObraVik.App
             LibraryRootTextBox.Text = _settings.GetEffectiveLibraryRoot();
             return MessageBox.Show(
                 this,
-                L.F("dialog.settings.library_root_user_profile_warning", libraryRoot),
-                L.T("app.title"),
+                Localizer.FormatString("dialog.settings.library_root_user_profile_warning", libraryRoot),
+                Localizer.Translate("app.title"),
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Warning) == MessageBoxResult.Yes;
         }
@@ -236,8 +236,8 @@ namespace ObraVik.App
             {
                 MessageBox.Show(
                     this,
-                    L.T("dialog.settings.invalid_folder_path"),
-                    L.T("app.title"),
+                    Localizer.Translate("dialog.settings.invalid_folder_path"),
+                    Localizer.Translate("app.title"),
                     MessageBoxButton.OK,
                     MessageBoxImage.Warning);
                 // Focus goes back to the box, so leaving it again raises LostFocus and validates
@@ -271,22 +271,22 @@ namespace ObraVik.App
 
         private void ApplyLocalizedText()
         {
-            Title = L.T("dialog.settings.title");
-            LibraryRootLabel.Text = L.T("dialog.settings.library_root");
-            LanguageLabel.Text = L.T("dialog.settings.language");
-            ThemeLabel.Text = L.T("dialog.settings.theme");
-            CodexFolderLabel.Text = L.T("dialog.settings.codex_folder");
-            BackupAttachmentsLabel.Text = L.T("dialog.settings.backup_attachments");
-            BackupAttachmentsCheckBox.Content = L.T("dialog.settings.backup_attachments_enabled");
-            AlwaysCreateNewBackupLabel.Text = L.T("dialog.settings.backup_mode");
-            AlwaysCreateNewBackupCheckBox.Content = L.T("dialog.settings.always_create_new_backup");
-            ShowBackupOptionsDialogLabel.Text = L.T("dialog.settings.backup_confirm");
-            ShowBackupOptionsDialogCheckBox.Content = L.T("dialog.settings.show_backup_options_dialog");
-            BrowseLibraryRootButton.Content = L.T("common.browse");
-            BrowseCodexFolderButton.Content = L.T("common.browse");
-            OpenSettingsDirectoryButton.Content = L.T("dialog.settings.open_settings_root");
-            LanguageAutoItem.Content = L.T("dialog.settings.auto");
-            NoteText.Text = L.T("dialog.settings.note");
+            Title = Localizer.Translate("dialog.settings.title");
+            LibraryRootLabel.Text = Localizer.Translate("dialog.settings.library_root");
+            LanguageLabel.Text = Localizer.Translate("dialog.settings.language");
+            ThemeLabel.Text = Localizer.Translate("dialog.settings.theme");
+            CodexFolderLabel.Text = Localizer.Translate("dialog.settings.codex_folder");
+            BackupAttachmentsLabel.Text = Localizer.Translate("dialog.settings.backup_attachments");
+            BackupAttachmentsCheckBox.Content = Localizer.Translate("dialog.settings.backup_attachments_enabled");
+            AlwaysCreateNewBackupLabel.Text = Localizer.Translate("dialog.settings.backup_mode");
+            AlwaysCreateNewBackupCheckBox.Content = Localizer.Translate("dialog.settings.always_create_new_backup");
+            ShowBackupOptionsDialogLabel.Text = Localizer.Translate("dialog.settings.backup_confirm");
+            ShowBackupOptionsDialogCheckBox.Content = Localizer.Translate("dialog.settings.show_backup_options_dialog");
+            BrowseLibraryRootButton.Content = Localizer.Translate("common.browse");
+            BrowseCodexFolderButton.Content = Localizer.Translate("common.browse");
+            OpenSettingsDirectoryButton.Content = Localizer.Translate("dialog.settings.open_settings_root");
+            LanguageAutoItem.Content = Localizer.Translate("dialog.settings.auto");
+            NoteText.Text = Localizer.Translate("dialog.settings.note");
         }
 
         /// <summary>

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ObraVik.App;
+
+public partial class App : Application
+{
+}
