@@ -34,23 +34,12 @@ public sealed class ChatGptWebViewDirectClient : IChatGptDirectClient
         var references = new List<ChatGptDirectConversationReference>();
         for (var offset = 0; ; offset += PageSize)
         {
-            using var page = await GetJsonAsync($"{BaseUrl}/backend-api/conversations?offset={offset}&limit={PageSize}&order=updated", cancellationToken).ConfigureAwait(false);
-            if (!page.RootElement.TryGetProperty("items", out var items) || items.ValueKind != JsonValueKind.Array)
-            {
-                throw new InvalidOperationException("ChatGPT's conversation list has no items: " + url);
-            }
-
-            foreach (var item in items.EnumerateArray())
-            {
-                var id = item.TryGetProperty("id", out var idValue) ? idValue.GetString() : null;
-                if (id is not null && !references.Any(r => r.Id == id))
-                {
-                    references.Add(new ChatGptDirectConversationReference(id, item.TryGetProperty("title", out var title) ? title.GetString() ?? "" : ""));
-                }
-            }
-
+            var url = $"{BaseUrl}/backend-api/conversations?offset={offset}&limit={PageSize}&order=updated";
+            using var page = await GetJsonAsync(url, cancellationToken).ConfigureAwait(false);
+            var itemCount = ChatGptCapturedDirectClient.AddConversationReferences(page.RootElement, references)
+                ?? throw new InvalidOperationException("ChatGPT's conversation list has no items: " + url);
             var total = page.RootElement.TryGetProperty("total", out var totalValue) && totalValue.ValueKind == JsonValueKind.Number ? totalValue.GetInt32() : 0;
-            if (items.GetArrayLength() < PageSize || offset + PageSize >= total)
+            if (itemCount < PageSize || offset + PageSize >= total)
             {
                 return references;
             }

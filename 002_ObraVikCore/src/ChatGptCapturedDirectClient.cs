@@ -42,19 +42,7 @@ public sealed class ChatGptCapturedDirectClient : IChatGptDirectClient
             foreach (var response in FindSuccessfulResponses("/backend-api/conversations"))
             {
                 using var document = JsonDocument.Parse(response.Body);
-                if (!document.RootElement.TryGetProperty("items", out var items) || items.ValueKind != JsonValueKind.Array)
-                {
-                    continue;
-                }
-
-                foreach (var item in items.EnumerateArray())
-                {
-                    var id = ChatGptZipImporter.GetString(item, "id");
-                    if (id is not null && !references.Any(r => r.Id == id))
-                    {
-                        references.Add(new ChatGptDirectConversationReference(id, ChatGptZipImporter.GetString(item, "title") ?? ""));
-                    }
-                }
+                AddConversationReferences(document.RootElement, references);
             }
 
             if (references.Count == 0)
@@ -65,6 +53,29 @@ public sealed class ChatGptCapturedDirectClient : IChatGptDirectClient
             Diagnostics.Add("references-from-capture", message: $"{references.Count} conversations from the page's captured lists");
             return references;
         }
+    }
+
+    /// <summary>
+    /// Adds the conversations of one /backend-api/conversations page ({"items":[{"id","title"}]})
+    /// that are not in references yet. Returns the page's item count, or null when it has no items.
+    /// </summary>
+    public static int? AddConversationReferences(JsonElement page, List<ChatGptDirectConversationReference> references)
+    {
+        if (!page.TryGetProperty("items", out var items) || items.ValueKind != JsonValueKind.Array)
+        {
+            return null;
+        }
+
+        foreach (var item in items.EnumerateArray())
+        {
+            var id = ChatGptZipImporter.GetString(item, "id");
+            if (id is not null && !references.Any(r => r.Id == id))
+            {
+                references.Add(new ChatGptDirectConversationReference(id, ChatGptZipImporter.GetString(item, "title") ?? ""));
+            }
+        }
+
+        return items.GetArrayLength();
     }
 
     public Task<JsonDocument> GetConversationAsync(string conversationId, CancellationToken cancellationToken = default)
