@@ -59,7 +59,8 @@ public sealed class ChatGptZipImporter
                 }
 
                 var rawRelativePath = Path.Combine("conversations", ImportUtilities.SafeFileName(parsed.SourceId, 120) + ".json");
-                var record = await run.SaveOrSkipAsync(parsed, null, rawRelativePath, conversation.GetRawText(), cancellationToken).ConfigureAwait(false);
+                var rawText = conversation.GetRawText();
+                var record = await run.SaveOrSkipAsync(parsed, null, rawRelativePath, rawText, Hashing.Sha256Text(rawText), cancellationToken).ConfigureAwait(false);
                 if (record is null || !_backupAttachments)
                 {
                     continue;

@@ -45,7 +45,8 @@ public sealed class CodexHistoryImporter
                 cancellationToken.ThrowIfCancellationRequested();
                 var rawRelativePath = Path.GetRelativePath(codexHistoryRoot, sessionFile);
                 var text = await File.ReadAllTextAsync(sessionFile, cancellationToken).ConfigureAwait(false);
-                sourceHashes.Add(Hashing.Sha256Text(text));
+                var sourceHash = Hashing.Sha256Text(text);
+                sourceHashes.Add(sourceHash);
                 var imageUrls = new List<string>();
                 var (parsed, projectName) = ParseSession(text, Path.GetFileName(sessionFile), run.Warnings, imageUrls);
                 if (parsed.Messages.Count == 0)
@@ -54,7 +55,7 @@ public sealed class CodexHistoryImporter
                     continue;
                 }
 
-                var record = await run.SaveOrSkipAsync(parsed, projectName, rawRelativePath, text, cancellationToken).ConfigureAwait(false);
+                var record = await run.SaveOrSkipAsync(parsed, projectName, rawRelativePath, text, sourceHash, cancellationToken).ConfigureAwait(false);
                 if (record is null || !_backupAttachments)
                 {
                     continue;

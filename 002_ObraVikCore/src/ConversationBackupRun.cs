@@ -41,10 +41,9 @@ internal sealed class ConversationBackupRun
     /// of the same source file gets its Markdown rewritten in place; the same content is left as
     /// it is. Neither is skipped when every run makes a new backup.
     /// </summary>
-    public async Task<ConversationRecord?> SaveOrSkipAsync(ParsedConversation parsed, string? projectName, string rawRelativePath, string rawText, CancellationToken cancellationToken)
+    public async Task<ConversationRecord?> SaveOrSkipAsync(ParsedConversation parsed, string? projectName, string rawRelativePath, string rawText, string sourceHash, CancellationToken cancellationToken)
     {
         _conversationIndex++;
-        var sourceHash = Hashing.Sha256Text(rawText);
         var contentHash = ChatGptZipImporter.CalculateContentHash(parsed.SourceId, parsed.Title, parsed.CreatedAt, parsed.UpdatedAt, parsed.Messages);
         var markdown = MarkdownWriter.Build(parsed.Title, _source, parsed.SourceId, parsed.CreatedAt, parsed.UpdatedAt, _importedAt, parsed.Messages);
 
