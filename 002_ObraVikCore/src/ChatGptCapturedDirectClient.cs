@@ -18,7 +18,7 @@ public sealed class ChatGptCapturedDirectClient : IChatGptDirectClient
 
     public ChatGptCapturedDirectClient(IReadOnlyList<ChatGptCapturedResponse> capturedResponses, IChatGptDirectClient inner, ChatGptDirectDiagnostics diagnostics)
     {
-        _capturedResponses = capturedResponses;
+        _capturedResponses = [.. capturedResponses];
         _inner = inner;
         Diagnostics = diagnostics;
     }
