@@ -49,7 +49,7 @@ public sealed class AppSettings
 
     public void Save(string path)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
+        Directory.CreateDirectory(Path.GetDirectoryName(path) is { Length: > 0 } directory ? directory : ".");
         File.WriteAllText(path, JsonSerializer.Serialize(this, JsonOptions));
     }
 

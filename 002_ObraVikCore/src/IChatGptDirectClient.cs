@@ -34,7 +34,7 @@ public sealed class ChatGptDirectDiagnostics
 
     public async Task SaveAsync(string path, CancellationToken cancellationToken = default)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
+        Directory.CreateDirectory(Path.GetDirectoryName(path) is { Length: > 0 } directory ? directory : ".");
         // Overwrites any existing log at this path.
         await using var stream = File.Create(path);
         await JsonSerializer.SerializeAsync(stream, _entries, new JsonSerializerOptions { WriteIndented = true }, cancellationToken).ConfigureAwait(false);

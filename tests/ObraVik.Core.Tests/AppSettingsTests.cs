@@ -22,6 +22,21 @@ public sealed class AppSettingsTests
     }
 
     [Fact]
+    public void SettingsSaveUnderAPlainFileName()
+    {
+        var fileName = $"settings-{Guid.NewGuid():N}.json";
+        try
+        {
+            new AppSettings { Theme = "light" }.Save(fileName);
+            Assert.Equal("light", AppSettings.Load(fileName).Theme);
+        }
+        finally
+        {
+            File.Delete(fileName);
+        }
+    }
+
+    [Fact]
     public void KeywordsMoveToTheFrontWithoutRepeatsAndTheNewestTwentyStay()
     {
         var settings = new AppSettings();

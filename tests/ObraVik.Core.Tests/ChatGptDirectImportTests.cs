@@ -40,6 +40,23 @@ public sealed class ChatGptDirectImportTests
         await Assert.ThrowsAsync<HttpRequestException>(() => Import(library, library.Store, [Captured[2]]));
     }
 
+    [Fact]
+    public async Task TheLogSavesUnderAPlainFileName()
+    {
+        var fileName = $"direct-log-{Guid.NewGuid():N}.json";
+        try
+        {
+            var diagnostics = new ChatGptDirectDiagnostics();
+            diagnostics.Add("request", "https://chatgpt.com/", 200);
+            await diagnostics.SaveAsync(fileName);
+            Assert.Contains("https://chatgpt.com/", File.ReadAllText(fileName));
+        }
+        finally
+        {
+            File.Delete(fileName);
+        }
+    }
+
     private static Task<ImportSummary> Import(TestLibrary library, FileSystemLibraryStore store, ChatGptCapturedResponse[] captured)
     {
         var diagnostics = new ChatGptDirectDiagnostics();
