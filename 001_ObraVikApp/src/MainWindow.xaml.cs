@@ -378,11 +378,14 @@ public partial class MainWindow : Window
             // neither keeps showing data from the old library.
             _conversationWindow?.Close();
             _searchDialog?.Close();
-            await _store.LoadAsync();
-            await PromptToRepairMissingBackupSetsAsync();
-            _backupPageIndex = 0;
-            RefreshBackupSets();
-            SetLibraryCountStatus();
+            await RunUiActionAsync(Localizer.Translate("status.loading_library"), async () =>
+            {
+                await _store.LoadAsync();
+                await PromptToRepairMissingBackupSetsAsync();
+                _backupPageIndex = 0;
+                RefreshBackupSets();
+                SetLibraryCountStatus();
+            });
         }
         else
         {
@@ -514,9 +517,12 @@ public partial class MainWindow : Window
             // The comment is updated in memory, then saved; the refresh passes the same id so the
             // selection stays put.
             _store.UpdateBackupComment(backupSet.BackupId, dialog.Comment);
-            await _store.SaveAsync();
-            RefreshBackupSets(backupSet.BackupId);
-            SetStatus(Localizer.Translate("status.comment_saved"));
+            await RunUiActionAsync(Localizer.Translate("status.chatgpt_direct.saving_catalog"), async () =>
+            {
+                await _store.SaveAsync();
+                RefreshBackupSets(backupSet.BackupId);
+                SetStatus(Localizer.Translate("status.comment_saved"));
+            });
         }
     }
 
@@ -632,9 +638,12 @@ public partial class MainWindow : Window
         if (dialog.ShowDialog() == true)
         {
             _store.UpdateConversationComment(item.Record.Id, dialog.Comment);
-            await _store.SaveAsync();
-            RefreshConversations(item.Record.Id);
-            SetStatus(Localizer.Translate("status.comment_saved"));
+            await RunUiActionAsync(Localizer.Translate("status.chatgpt_direct.saving_catalog"), async () =>
+            {
+                await _store.SaveAsync();
+                RefreshConversations(item.Record.Id);
+                SetStatus(Localizer.Translate("status.comment_saved"));
+            });
         }
     }
 
