@@ -1,7 +1,4 @@
-using System.Collections;
 using System.IO;
-using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
@@ -1254,11 +1251,6 @@ public partial class MainWindow : Window
 
         _settings.AddSearchKeyword(query);
         _settings.Save(_settingsPath);
-    }
-
-    private static string QueryFromDialog(SearchDialog dialog)
-    {
-        return dialog.Query;
     }
 
     private void SetBackupSourceFilter(ConversationSource? source)

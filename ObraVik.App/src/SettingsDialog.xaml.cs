@@ -1,6 +1,4 @@
-using System;
 using System.IO;
-using System.Linq;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Controls;
